@@ -29,6 +29,10 @@ namespace CALVABEX.Messaging
     {
         ERROR,
         MESSAGE,
-        DEBUG
+        DEBUG,
+        error = ERROR,
+        Error = ERROR,
+        success = MESSAGE,
+        Info = MESSAGE
     };
 }

@@ -111,7 +111,7 @@ namespace CALVABEX.Microprocessor
             // father.Invoke instead of being called directly from the worker.
             if (father != null)
             {
-                father.Invoke(new SetProgressbarCallback(father.setProgressbar), percent);
+                father.Invoke(new SetProgressbarCallback(father.setProgressbar), new object[] { percent });
             }
         }
 
@@ -124,7 +124,7 @@ namespace CALVABEX.Microprocessor
             if (father != null)
             {
                 // Same path as progress: skipped when no GUI is registered.
-                father.Invoke(new ErrorHandlerCallback(father.errorHandler), m);
+                father.Invoke(new ErrorHandlerCallback(father.errorHandler), new object[] { m });
             }
         }
 
@@ -136,7 +136,7 @@ namespace CALVABEX.Microprocessor
         {
             if (father != null)
             {
-                father.Invoke(new FinishHandlerCallback(father.finishHandler), m);
+                father.Invoke(new FinishHandlerCallback(father.finishHandler), new object[] { m });
             }
         }
         #endregion

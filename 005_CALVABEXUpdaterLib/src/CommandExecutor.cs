@@ -38,26 +38,26 @@ namespace CALVABEX.UpdaterLib
         private delegate void SetProgressBarDelegate(int percent);
         void setProgressBar(int percent)
         {
-            this.updaterGui.Invoke(setDelegate, percent);
+            this.updaterGui.Invoke(setDelegate, new object[] { percent });
         }
 
         private delegate void WriteMessageDelegate(string userMessage, string expertMessage);
         void writeMessage(String userMessage, String expertMessage)
         {
-            this.updaterGui.Invoke(this.writeDelegate, userMessage, expertMessage);
+            this.updaterGui.Invoke(this.writeDelegate, new object[] { userMessage, expertMessage });
         }
 
         private delegate void FinishHandlerDelegate(bool successful, String message);
         void finishHandler(bool successful, String message)
         {
-            this.updaterGui.Invoke(this.finishHandlerDelegate, successful, message);
+            this.updaterGui.Invoke(this.finishHandlerDelegate, new object[] { successful, message });
         }
 
         private delegate void InformationReceivedDelegate(String[] information);
         void informationReceived(byte[] request, byte[] information)
         {
             String[] translatedInformation = CommandFactory.translateInformation(request, information);
-            this.updaterGui.Invoke(this.informationDelegate, translatedInformation);
+            this.updaterGui.Invoke(this.informationDelegate, new object[] { translatedInformation });
         }
         void extract(Command []commands)
         {

@@ -83,8 +83,7 @@ namespace CALVABEX.UpdaterLib.Commands
                     }
                     catch (ArgumentOutOfRangeException)
                     {
-                        // The message shows the baudrate field instead of the timeout value.
-                        throw new CommandException("can not set the readtimeout of " + serialPort.PortName + " to " + this.baudrate, 0xFF, new byte[] { 0xFF }, Description);
+                        throw new CommandException("can not set the readtimeout of " + serialPort.PortName + " to " + this.timeout, 0xFF, new byte[] { 0xFF }, Description);
                     }
                 }
 

@@ -95,6 +95,21 @@ namespace CALVABEX.UpdaterLib.MCU
             return commandlist.ToArray();
         }
 
+        public override Command[] getMCUInformationCommands()
+        {
+            List<Command> commandlist = new List<Command>();
+
+            commandlist.Add(new CommunicatorCommand(19200, true, 800, this.communicationPort, "opening serialport"));
+            commandlist.Add(new SimpleCommand(0x00, 0xFF, 0xFF, this.communicationPort, "ajusting baudrate"));
+            commandlist.Add(new SimpleCommand(0x00, 0xFF, 0xFF, this.communicationPort, "ajusting baudrate"));
+            commandlist.Add(new SimpleCommand(0x00, 0x00, 0xFF, this.communicationPort, "ajusting baudrate with return value"));
+            commandlist.Add(new SimpleCommand(0x55, 0xE6, 0xFF, this.communicationPort, "enabling bootmode"));
+            commandlist.Add(new InquiryCommand(0x20, 0x30, 0xFF, this.communicationPort, "getting supported devices"));
+            commandlist.Add(new CommunicatorCommand(false, this.communicationPort, "closing serialport"));
+
+            return commandlist.ToArray();
+        }
+
         #region error strings
         /// <summary>
         /// Codes missing from the table come back as their decimal value plus " unknown error".

@@ -99,6 +99,18 @@ namespace CALVABEX.UpdaterLib.MCU
         }
 
 
+        public override Command[] getMCUInformationCommands()
+        {
+            List<Command> commandlist = new List<Command>();
+
+            commandlist.Add(new CommunicatorCommand(true, this.communicationPort, "opening usb port"));
+            commandlist.Add(new SimpleCommand(0x55, 0xE6, 0xFF, this.communicationPort, "entering boot mode"));
+            commandlist.Add(new InquiryCommand(0x20, 0x30, 0xFF, this.communicationPort, "getting supported devices"));
+            commandlist.Add(new CommunicatorCommand(false, this.communicationPort, "closing usb port"));
+
+            return commandlist.ToArray();
+        }
+
         #region error strings
         public override string getMCUErrorString(byte errorcode)
         {
