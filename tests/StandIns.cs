@@ -16,7 +16,8 @@ using Xunit;
 namespace CALVABEX.Tests
 {
     /// <summary>
-    /// A socat cable with a device stand-in on its far end; HostEnd is the line for the code under test.
+    /// A socat cable with a device stand-in, if one is named, on its far end; HostEnd is the line
+    /// for the code under test.
     /// </summary>
     public sealed class Cable : IDisposable
     {
@@ -36,8 +37,11 @@ namespace CALVABEX.Tests
             {
                 Thread.Sleep(20);
             }
-            device = start(deviceArguments[0] + " " + name + "B " + string.Join(" ", deviceArguments.Skip(1)));
-            waitFor("answering on");
+            if (deviceArguments.Length > 0)
+            {
+                device = start(deviceArguments[0] + " " + name + "B " + string.Join(" ", deviceArguments.Skip(1)));
+                waitFor("answering on");
+            }
         }
 
         private Process start(string arguments)
@@ -70,7 +74,7 @@ namespace CALVABEX.Tests
 
         public void Dispose()
         {
-            if (!device.HasExited)
+            if (device != null && !device.HasExited)
             {
                 device.Kill();
             }
@@ -90,8 +94,8 @@ namespace CALVABEX.Tests
         public List<BSRData> BsrData = new List<BSRData>();
         public bool? Successful;
         public string FinishMessage;
-        public Message Finished;
-        public Message Error;
+        public List<Message> Finished = new List<Message>();
+        public List<Message> Errors = new List<Message>();
         public ManualResetEvent Done = new ManualResetEvent(false);
 
         public bool InvokeRequired { get { return false; } }
@@ -134,26 +138,24 @@ namespace CALVABEX.Tests
 
         public void errorHandler(Message m)
         {
-            Error = m;
+            Errors.Add(m);
             Done.Set();
         }
 
         public void finishHandler(Message m)
         {
-            Finished = m;
+            Finished.Add(m);
             Done.Set();
         }
 
         public void finishCommandHandler(Message message)
         {
-            Finished = message;
-            Done.Set();
+            finishHandler(message);
         }
 
         public void errorCommandHandler(Message message)
         {
-            Error = message;
-            Done.Set();
+            errorHandler(message);
         }
 
         public void bsrdataHandler(BSRData bsrData)

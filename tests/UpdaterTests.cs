@@ -42,7 +42,7 @@ namespace CALVABEX.Tests
         {
             Assert.True(gui.Successful, string.Join("\n", gui.Messages) + string.Join("\n", cable.Output));
             Assert.True(gui.Progress.Last() >= 90);
-            Assert.Contains("0x4B sum " + firmware.Sum(b => b), cable.Output);
+            Assert.Contains("0x4B sum " + firmware.Sum(b => b), cable.waitFor("0x4B sum"));
         }
 
         [Fact]
