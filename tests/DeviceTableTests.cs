@@ -1,13 +1,16 @@
 using System;
 using System.IO;
+using System.Linq;
+using System.Threading;
 using CALVABEX.Driver;
 using CALVABEX.UsbHandlerLibrary;
+using Microsoft.Win32;
 using Xunit;
 
 namespace CALVABEX.Tests
 {
     /// <summary>
-    /// J1 and J15: the shipped device table and driver.
+    /// J1, J15 and J16: the shipped device table and driver, and device detection.
     /// </summary>
     public class DeviceTableTests
     {
@@ -31,6 +34,62 @@ namespace CALVABEX.Tests
             File.WriteAllText(otherInf, "[Devices]\n%DeviceName%=Install, USB\\VID_1111&PID_2222\n");
             Assert.False(Utils.UpdateDriverForPlugAndPlayDevices(new IntPtr(0), hardwareId, otherInf, 1, out reboot));
             File.Delete(otherInf);
+        }
+
+        [Fact]
+        public void TheDeviceTableNamesTheShippedDevice()
+        {
+            EntryDomain.Run(readTable);
+        }
+
+        private static void readTable()
+        {
+            UsbInfoHandler table = UsbInfoHandler.getInstance();
+            Assert.Equal(new[] { "5Series" }, table.AvailableDeviceNames);
+            Assert.Equal("5Series", table.getDeviceName(1234, 10));
+            Assert.Equal("", table.getDeviceName(1234, 11));
+            Assert.Equal(@"USB\VID_04D2&PID_000A", table.getDeviceIdentifyString("5Series"));
+            Assert.Equal("", table.getDeviceIdentifyString("Aurora"));
+        }
+
+        [Fact]
+        public void ConnectedDevicesAreFoundOnUsbAndInTheRegistry()
+        {
+            EntryDomain.Run(detectDevices);
+        }
+
+        private static void detectDevices()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            string usbLine = folder + "usb";
+            Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", folder);
+            Environment.SetEnvironmentVariable("USB_STANDIN_DEVICES", "04D2:000A=" + usbLine);
+            UsbDeviceConnectedNotifyer notifyer = UsbDeviceConnectedNotifyer.getInstance();
+            string one = null;
+            string[] several = null;
+            AutoResetEvent raised = new AutoResetEvent(false);
+            notifyer.CALVABEXDeviceConnected += port => { one = port.DeviceName; raised.Set(); };
+            notifyer.SeveralCALVABEXDevicesConnected += ports => { several = ports.Select(port => port.DeviceName).ToArray(); raised.Set(); };
+
+            RegistryKey serialComm = Registry.LocalMachine.CreateSubKey(@"HARDWARE\DEVICEMAP\SERIALCOMM");
+            serialComm.SetValue(@"\Device\VCP0", "/dev/ttyUSB0");
+            notifyer.forceCheck();
+            Assert.Equal("Aurora", one);
+            Assert.Null(several);
+
+            serialComm.SetValue(@"\Device\USBSER000", "/dev/ttyACM0");
+            notifyer.forceCheck();
+            Assert.Equal(new[] { "Aurora", "5SeriesBSR" }, several);
+
+            raised.Reset();
+            File.WriteAllText(usbLine, "");
+            Assert.True(raised.WaitOne(5000));
+            Assert.Equal(new[] { "5Series", "Aurora", "5SeriesBSR" }, several);
+            Assert.Equal(several, notifyer.ConnectedDevices.Select(port => port.DeviceName));
+
+            Environment.SetEnvironmentVariable("USB_STANDIN_DEVICES", null);
+            File.Delete(usbLine);
+            Directory.Delete(folder, true);
         }
     }
 }
