@@ -22,6 +22,22 @@ namespace CALVABEX.Tests
             return port;
         }
 
+        private static EMB emb(Cable cable, RecordingGui gui)
+        {
+            SerialPort port = open(cable);
+            EMB emb = new EMB(ref port);
+            emb.registerGUI(gui);
+            return emb;
+        }
+
+        private static BSRFoot foot(Cable cable, RecordingGui gui)
+        {
+            SerialPort port = open(cable);
+            BSRFoot foot = new BSRFoot(ref port);
+            foot.registerGUI(gui);
+            return foot;
+        }
+
         private static string firmwareFile(int length, out int sum)
         {
             Firmware firmware = new Firmware { device = "emb", version = "1", data = new byte[length] };
@@ -47,10 +63,8 @@ namespace CALVABEX.Tests
             string path = firmwareFile(32768, out sum);
             using (Cable cable = new Cable("emb"))
             {
-                SerialPort port = open(cable);
-                EMB emb = new EMB(ref port);
                 RecordingGui gui = new RecordingGui();
-                emb.registerGUI(gui);
+                EMB emb = DeviceLibraryTests.emb(cable, gui);
                 emb.startProgramming(path);
 
                 Assert.True(gui.Done.WaitOne(30000));
@@ -66,10 +80,8 @@ namespace CALVABEX.Tests
         {
             using (Cable cable = new Cable())
             {
-                SerialPort port = open(cable);
-                EMB emb = new EMB(ref port);
                 RecordingGui gui = new RecordingGui();
-                emb.registerGUI(gui);
+                EMB emb = DeviceLibraryTests.emb(cable, gui);
                 emb.startProgramming("unused.bin");
 
                 Assert.True(gui.Done.WaitOne(10000));
@@ -82,8 +94,7 @@ namespace CALVABEX.Tests
         {
             using (Cable cable = new Cable("emb"))
             {
-                SerialPort port = open(cable);
-                EMB emb = new EMB(ref port);
+                EMB emb = DeviceLibraryTests.emb(cable, new RecordingGui());
                 Assert.Null(emb.setNMTransmitOn());
                 Assert.Null(emb.setNMTransmitOff());
                 Assert.Null(emb.setNMtoOM01Mode());
@@ -98,10 +109,8 @@ namespace CALVABEX.Tests
         {
             using (Cable cable = new Cable("emb", "5", "Y"))
             {
-                SerialPort port = open(cable);
-                EMB emb = new EMB(ref port);
                 RecordingGui gui = new RecordingGui();
-                emb.registerGUI(gui);
+                EMB emb = DeviceLibraryTests.emb(cable, gui);
                 emb.XStart(null);
                 emb.YStart(null);
                 emb.XYStart(null);
@@ -125,10 +134,8 @@ namespace CALVABEX.Tests
         {
             using (Cable cable = new Cable("emb"))
             {
-                SerialPort port = open(cable);
-                EMB emb = new EMB(ref port);
                 RecordingGui gui = new RecordingGui();
-                emb.registerGUI(gui);
+                EMB emb = DeviceLibraryTests.emb(cable, gui);
                 emb.writeEAN("40123456789012");
                 emb.getInfo(null);
 
@@ -143,10 +150,8 @@ namespace CALVABEX.Tests
         {
             using (Cable cable = new Cable("bsr"))
             {
-                SerialPort port = open(cable);
-                BSRFoot foot = new BSRFoot(ref port);
                 RecordingGui gui = new RecordingGui();
-                foot.registerGUI(gui);
+                BSRFoot foot = DeviceLibraryTests.foot(cable, gui);
 
                 Assert.True(foot.connect());
                 BSRData data = gui.BsrData.Single();
@@ -165,10 +170,8 @@ namespace CALVABEX.Tests
             string path = firmwareFile(0x1C00, out sum);
             using (Cable cable = new Cable("bsr"))
             {
-                SerialPort port = open(cable);
-                BSRFoot foot = new BSRFoot(ref port);
                 RecordingGui gui = new RecordingGui();
-                foot.registerGUI(gui);
+                BSRFoot foot = DeviceLibraryTests.foot(cable, gui);
                 Assert.True(foot.connect());
                 foot.startProgramming(path);
 

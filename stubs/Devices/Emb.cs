@@ -1,3 +1,4 @@
+// Part of the device stand-ins (see Program.cs): no device is attached here.
 using System;
 using System.Collections.Generic;
 using System.Threading;
