@@ -57,13 +57,19 @@ namespace CALVABEX.Tests
         }
 
         [Fact]
-        public void ADeviceErrorReachesTheGuiWithItsText()
+        public void UpdateFailuresReachTheGui()
         {
             using (Cable cable = new Cable("renesas", "4C01", "LunaBasic"))
             {
                 RecordingGui gui = run("EmbroideryModuleNG", motFirmware(0x400), CommunicationPort.getSerialComPort(cable.HostEnd, "EmbroideryModuleNG"), true);
                 Assert.False(gui.Successful);
                 Assert.Contains("Device Code Mismatch Error", gui.FinishMessage);
+            }
+            using (Cable cable = new Cable())
+            {
+                RecordingGui gui = run("EmbroideryModuleNG", motFirmware(0x400), CommunicationPort.getSerialComPort(cable.HostEnd, "EmbroideryModuleNG"), true);
+                Assert.False(gui.Successful);
+                Assert.Equal("device does not answer", gui.FinishMessage);
             }
         }
 
