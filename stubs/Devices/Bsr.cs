@@ -114,11 +114,7 @@ namespace Devices
                     break;
                 case 0x6D:
                     flash[wordAddress] = page.ToArray();
-                    int sum = 0;
-                    foreach (byte[] written in flash.Values)
-                    {
-                        sum += Line.Sum(written);
-                    }
+                    int sum = Line.Sum(flash.Values.SelectMany(written => written));
                     Line.Log(string.Format("0x6D page write at word 0x{0:X4}, flash sum {1}", wordAddress, sum));
                     line.Write(0x06);
                     break;

@@ -1,6 +1,7 @@
 // Part of the device stand-ins (see Program.cs): no device is attached here.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Text;
 
 namespace Devices
@@ -64,11 +65,7 @@ namespace Devices
                         program();
                         break;
                     case 0x4B:
-                        int sum = 0;
-                        foreach (byte[] block in programmed.Values)
-                        {
-                            sum += Line.Sum(block);
-                        }
+                        int sum = Line.Sum(programmed.Values.SelectMany(block => block));
                         Line.Log("0x4B sum " + sum);
                         answer(0x5B, new byte[] { (byte)(sum >> 24), (byte)(sum >> 16), (byte)(sum >> 8), (byte)sum });
                         break;
