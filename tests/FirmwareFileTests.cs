@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Runtime.Serialization;
+using System.Runtime.Serialization.Formatters.Binary;
 using CALVABEX.Microprocessor.Utils.Converter;
 using CALVABEX.UpdaterLib.FirmwareHandling;
 using Xunit;
@@ -44,6 +46,13 @@ namespace CALVABEX.Tests
             Assert.Equal("emb", read.device);
             Assert.Equal("1.2", read.version);
             Assert.Equal(new byte[] { 1, 2, 3 }, FirmwareFactory.getFirmwareData(path, 0));
+
+            // A file of any other type is refused before that type is made.
+            using (Stream output = File.Create(path))
+            {
+                new BinaryFormatter().Serialize(output, new Version(1, 2));
+            }
+            Assert.Throws<SerializationException>(() => FirmwareFactory.getInstance(path));
         }
 
         [Fact]
@@ -57,6 +66,7 @@ namespace CALVABEX.Tests
             Assert.Equal(7, image[0x30]);
             Assert.Equal(0xFF, image[0x31]);
             Assert.Throws<IOException>(() => FirmwareFactory.getFirmwareData(file("firmware.hex", Records), 0x40));
+            Assert.Throws<IOException>(() => FirmwareFactory.getFirmwareData(file("bad.mot", "S107001001020304DE", "S4030000FC"), 0x40));
         }
 
         [Fact]

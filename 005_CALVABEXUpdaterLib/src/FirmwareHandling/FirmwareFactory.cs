@@ -18,6 +18,7 @@ namespace CALVABEX.UpdaterLib.FirmwareHandling
         {
             Stream input = File.OpenRead(name);
             BinaryFormatter binFormatter = new BinaryFormatter();
+            binFormatter.Binder = new FirmwareBinder();
             try
             {
                 Object temp = binFormatter.Deserialize(input);
@@ -63,6 +64,22 @@ namespace CALVABEX.UpdaterLib.FirmwareHandling
             finally
             {
                 input.Close();
+            }
+        }
+
+        /// <summary>
+        /// Lets a firmware file make a Firmware struct alone, of this library or of the older
+        /// device library, whose fields are the same; any other type is refused.
+        /// </summary>
+        private class FirmwareBinder : SerializationBinder
+        {
+            public override Type BindToType(string assemblyName, string typeName)
+            {
+                if (typeName != typeof(Firmware).FullName && typeName != "CALVABEX.Microprocessor.Firmware")
+                {
+                    throw new SerializationException("a firmware file can not hold " + typeName);
+                }
+                return typeof(Firmware);
             }
         }
 
