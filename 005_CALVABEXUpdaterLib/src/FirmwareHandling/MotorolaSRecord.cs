@@ -41,14 +41,16 @@ namespace CALVABEX.UpdaterLib.FirmwareHandling
                 throw new IOException("file " + pathToFile + " does not exist");
             }
 
-            this.ExtractToByteArray();
+            if (!this.ExtractToByteArray())
+            {
+                throw new IOException("file " + pathToFile + " is not a readable S-record file");
+            }
 
         }
 
         /// <summary>
-        /// Returns false on an unknown record type or any parse error, but the constructor ignores
-        /// the result. Data may then be only partly filled, and Sum stays 0 whenever parsing
-        /// stopped before the sum loop.
+        /// Returns false on an unknown record type or any parse error, and the constructor then
+        /// throws. Blank lines are passed over.
         /// </summary>
         private bool ExtractToByteArray()
         {
@@ -61,6 +63,10 @@ namespace CALVABEX.UpdaterLib.FirmwareHandling
 
                     while ((line = streamReader.ReadLine()) != null)
                     {
+                        if (line.Trim().Length == 0)
+                        {
+                            continue;
+                        }
 
                         string type = line.Substring(0, 2);
 
