@@ -28,10 +28,13 @@ namespace CALVABEX.Tests
 
         public string HostEnd { get; private set; }
 
+        public string DeviceEnd { get; private set; }
+
         public Cable(params string[] deviceArguments)
         {
             string name = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
             HostEnd = name + "A";
+            DeviceEnd = name + "B";
             socat = Process.Start(new ProcessStartInfo("socat", "pty,raw,echo=0,link=" + HostEnd + " pty,raw,echo=0,link=" + name + "B") { UseShellExecute = false });
             for (int i = 0; i < 100 && !(File.Exists(HostEnd) && File.Exists(name + "B")); i++)
             {

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.IO.Ports;
 using System.Linq;
 using CALVABEX.UpdaterLib;
 using CALVABEX.UpdaterLib.Communication;
@@ -48,11 +49,15 @@ namespace CALVABEX.Tests
         [Fact]
         public void EmbroideryModuleNGIsUpdatedOverASerialPort()
         {
-            byte[] firmware = motFirmware(0x400);
-            using (Cable cable = new Cable("renesas", "1i51", "EmbroideryModuleNG"))
+            // A firmware one byte past its last whole block is programmed to its last byte.
+            foreach (int size in new[] { 0x400, 0x401 })
             {
-                RecordingGui gui = run("EmbroideryModuleNG", firmware, CommunicationPort.getSerialComPort(cable.HostEnd, "EmbroideryModuleNG"), true);
-                assertUpdated(gui, cable, firmware);
+                byte[] firmware = motFirmware(size);
+                using (Cable cable = new Cable("renesas", "1i51", "EmbroideryModuleNG"))
+                {
+                    RecordingGui gui = run("EmbroideryModuleNG", firmware, CommunicationPort.getSerialComPort(cable.HostEnd, "EmbroideryModuleNG"), true);
+                    assertUpdated(gui, cable, firmware);
+                }
             }
         }
 
@@ -76,12 +81,36 @@ namespace CALVABEX.Tests
         [Fact]
         public void LunaBasicIsUpdatedOverUsb()
         {
-            byte[] firmware = motFirmware(0x800);
-            using (Cable cable = new Cable("renesas", "4C01", "LunaBasic"))
+            // A firmware that ends inside a block is programmed too.
+            foreach (int size in new[] { 0x800, 0x900 })
+            {
+                byte[] firmware = motFirmware(size);
+                using (Cable cable = new Cable("renesas", "4C01", "LunaBasic"))
+                {
+                    Environment.SetEnvironmentVariable("USB_STANDIN_DEVICES", "04D2:000A=" + cable.HostEnd);
+                    RecordingGui gui = run("LunaBasic", firmware, CommunicationPort.getUsbPort(0x04D2, 0x000A, "LunaBasic"), true);
+                    assertUpdated(gui, cable, firmware);
+                }
+            }
+        }
+
+        [Fact]
+        public void UsbAnswersInTwoTransfersAreReadWhole()
+        {
+            using (Cable cable = new Cable())
+            using (SerialPort device = new SerialPort(cable.DeviceEnd))
             {
                 Environment.SetEnvironmentVariable("USB_STANDIN_DEVICES", "04D2:000A=" + cable.HostEnd);
-                RecordingGui gui = run("LunaBasic", firmware, CommunicationPort.getUsbPort(0x04D2, 0x000A, "LunaBasic"), true);
-                assertUpdated(gui, cable, firmware);
+                CommunicationPort port = CommunicationPort.getUsbPort(0x04D2, 0x000A, "LunaBasic");
+                port.open();
+                device.Open();
+                port.write(new byte[] { 0x20 });
+                device.Write(new byte[] { 1, 2 }, 0, 2);
+                Assert.Equal(1, port.readOneByte());
+                Assert.Equal(2, port.readOneByte());
+                device.Write(new byte[] { 3 }, 0, 1);
+                Assert.Equal(3, port.readOneByte());
+                port.close();
             }
         }
 

@@ -11,6 +11,7 @@ namespace CALVABEX.UpdaterLib.Communication
         UsbDevice usbDevice;
 
         byte[] readBuffer;
+        int recLen;
         int nextRecByte;
 
         public UsbPort(int vendorID, int productID, String deviceName) 
@@ -36,13 +37,13 @@ namespace CALVABEX.UpdaterLib.Communication
         {
             UsbEndpointReader reader = this.usbDevice.OpenEndpointReader(ReadEndpointID.Ep02);
             this.readBuffer = new byte[0x400];
-            int recLen;
-            ErrorCode ec = reader.Read(this.readBuffer, 600, out recLen);
+            this.nextRecByte = 0;
+            ErrorCode ec = reader.Read(this.readBuffer, 600, out this.recLen);
             if (ec != ErrorCode.Success)
             {
                 throw new Exception( "USB Errorcode: " + ec.ToString());
             }
-            if (recLen == 0)
+            if (this.recLen == 0)
             {
                 throw new Exception("No bytes received");
             }
@@ -50,7 +51,8 @@ namespace CALVABEX.UpdaterLib.Communication
 
         public override byte readOneByte()
         {
-            if (this.nextRecByte == 0)
+            // A command's answer may come in several transfers: read on where one ends.
+            if (this.nextRecByte == 0 || this.nextRecByte == this.recLen)
             {
                 this.readAllBytes();
             }
@@ -87,12 +89,12 @@ namespace CALVABEX.UpdaterLib.Communication
 
         public override void close()
         {
-            if (this.usbDevice.IsOpen)
+            if (this.IsOpen)
             {
                 this.usbDevice.Close();
             }
         }
 
-        public override bool IsOpen { get { return this.usbDevice.IsOpen; } }
+        public override bool IsOpen { get { return this.usbDevice != null && this.usbDevice.IsOpen; } }
     }
 }

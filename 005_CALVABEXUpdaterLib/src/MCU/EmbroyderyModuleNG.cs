@@ -63,12 +63,12 @@ namespace CALVABEX.UpdaterLib.MCU
 
             commandlist.Add(new SimpleCommand(0x43, 0x06, 0xC3, this.communicationPort, "enering user mat programming"));
 
-            // Blocks start at 0, 128, 256 and so on. The inner copy reads a full 128 bytes, so the
-            // firmware length must be a multiple of 128, or the last block reads past the array.
-            for (int address = 0; address < this.firmwareData.Length - 1; address += 128)
+            // Blocks start at 0, 128, 256 and so on. A last block that the firmware does not fill
+            // keeps zeros after its end, which leave the sum unchanged.
+            for (int address = 0; address < this.firmwareData.Length; address += 128)
             {
                 byte[] block = new byte[128];
-                for (int i = address; i < address + 128; i++)
+                for (int i = address; i < address + 128 && i < this.firmwareData.Length; i++)
                 {
                     block[i - address] = this.firmwareData[i];
                 }

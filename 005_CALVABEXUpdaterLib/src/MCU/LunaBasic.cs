@@ -64,12 +64,12 @@ namespace CALVABEX.UpdaterLib.MCU
             
             commandlist.Add(new SimpleCommand(0x43, 0x06, 0xC3, this.communicationPort, "enering user mat programming"));
 
-            // The firmware length must be a multiple of 1024, or the last block's copy runs past
-            // the array.
-            for (int address = 0; address < this.firmwareData.Length - 1; address += 1024)
+            // A last block that the firmware does not fill keeps zeros after its end, which leave
+            // the sum unchanged.
+            for (int address = 0; address < this.firmwareData.Length; address += 1024)
             {
                 byte[] block = new byte[1024];
-                for (int i = address; i < address + 1024; i++)
+                for (int i = address; i < address + 1024 && i < this.firmwareData.Length; i++)
                 {
                     block[i - address] = this.firmwareData[i];
                 }
