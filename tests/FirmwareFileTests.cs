@@ -67,6 +67,7 @@ namespace CALVABEX.Tests
             Assert.Equal(0xFF, image[0x31]);
             Assert.Throws<IOException>(() => FirmwareFactory.getFirmwareData(file("firmware.hex", Records), 0x40));
             Assert.Throws<IOException>(() => FirmwareFactory.getFirmwareData(file("bad.mot", "S107001001020304DE", "S4030000FC"), 0x40));
+            Assert.Throws<IOException>(() => FirmwareFactory.getFirmwareData(file("corrupt.mot", "S107001001020305DE"), 0x40));
         }
 
         [Fact]
@@ -95,6 +96,9 @@ namespace CALVABEX.Tests
             SRecord shifted = new SRecord(file("shifted.s19", Records), 0x10, 0x30);
             Assert.Equal(0x10, shifted.getOffset());
             Assert.Equal(new byte[] { 1, 2, 3, 4 }, shifted.getFlashMemoryDump().Take(4));
+
+            SRecordException e = Assert.Throws<SRecordException>(() => new SRecord(file("corrupt.s19", Records[0], "S107001001020305DE"), 0x40));
+            Assert.Equal("Checksum error in line: 2", e.Message);
         }
 
         [Fact]

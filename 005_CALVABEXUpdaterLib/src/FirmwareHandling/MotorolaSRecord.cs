@@ -49,8 +49,8 @@ namespace CALVABEX.UpdaterLib.FirmwareHandling
         }
 
         /// <summary>
-        /// Returns false on an unknown record type or any parse error, and the constructor then
-        /// throws. Blank lines are passed over.
+        /// Returns false on an unknown record type, a bad record checksum or any parse error, and
+        /// the constructor then throws. Blank lines are passed over.
         /// </summary>
         private bool ExtractToByteArray()
         {
@@ -74,9 +74,17 @@ namespace CALVABEX.UpdaterLib.FirmwareHandling
                         // count 0x13, the data length is 0x13 - 2 - 1 = 16 bytes.
                         int length = Convert.ToInt32(line.Substring(2, 2), 16);
 
-                        // The record checksum is parsed but never compared. A malformed hex value
-                        // still throws here.
-                        Convert.ToInt32(line.Substring(line.Length - 2, 2), 16);
+                        // The count, address and data bytes and the checksum add up to 0xFF in the
+                        // low byte. A malformed hex value throws here.
+                        int checksum = Convert.ToInt32(line.Substring(line.Length - 2, 2), 16);
+                        for (int idx = 2; idx < line.Length - 2; idx += 2)
+                        {
+                            checksum += Convert.ToInt32(line.Substring(idx, 2), 16);
+                        }
+                        if (checksum % 0x100 != 0xFF)
+                        {
+                            return false;
+                        }
 
                         switch (type)
                         {

@@ -54,11 +54,13 @@ namespace CALVABEX.Microprocessor.Utils.Converter
             try
             {
                 string line;
+                int lineCount = 0;
                 using (StreamReader sr = new StreamReader(path))
                 {
                     //Read S-Record file lines
                     while ((line = sr.ReadLine()) != null)
                     {
+                        lineCount++;
                         string type;
                         int length;
                         int address;
@@ -71,6 +73,16 @@ namespace CALVABEX.Microprocessor.Utils.Converter
                         length = Convert.ToInt32(line.Substring(2,2), 16);
                         //Convert checksum from hex to Ints value
                         checksum = Convert.ToInt32(line.Substring(line.Length - 2, 2), 16);
+                        // The count, address and data bytes and the checksum add up to 0xFF in the
+                        // low byte.
+                        for (int i = 2; i < line.Length - 2; i += 2)
+                        {
+                            checksum += Convert.ToInt32(line.Substring(i, 2), 16);
+                        }
+                        if (checksum % 0x100 != 0xFF)
+                        {
+                            throw new SRecordException("Checksum error in line: " + lineCount);
+                        }
 
                         //Start to read some special values from line by type
                         switch (type)
