@@ -142,6 +142,12 @@ namespace CALVABEX.Tests
                 Assert.Equal("writeEAN", gui.Finished[0].getDescription());
                 Assert.StartsWith("readEEPROM|", gui.Finished[1].getDescription());
                 Assert.Contains("|40123456789012|", gui.Finished[1].getDescription());
+
+                // A 13-digit code is written too, followed by a zero byte.
+                emb.writeEAN("4012345678901");
+                emb.getInfo(null);
+                Assert.Equal("writeEAN", gui.Finished[2].getDescription());
+                Assert.Contains("|4012345678901\0|", gui.Finished[3].getDescription());
             }
         }
 

@@ -1315,9 +1315,8 @@ old Commands
         }
 
         /// <summary>
-        /// Writes parameter 0x35 as 14 ASCII bytes following the 'H' and 0x35 header. The input
-        /// string must have at least 14 characters or the copy throws IndexOutOfRangeException, and
-        /// any characters after the 14th are dropped.
+        /// Writes parameter 0x35 as 14 ASCII bytes following the 'H' and 0x35 header. A shorter
+        /// string is followed by zero bytes, and any characters after the 14th are dropped.
         /// </summary>
         public void writeEAN(object o)
         {
@@ -1331,7 +1330,7 @@ old Commands
                 packet.command[1] = 0x35;
                 System.Text.ASCIIEncoding ascii = new System.Text.ASCIIEncoding();
                 byte[] eanBuffer = ascii.GetBytes(sEAN);
-                for (int i = 2; i < packet.command.Length; i++)
+                for (int i = 2; i < packet.command.Length && i - 2 < eanBuffer.Length; i++)
                 {
                     packet.command[i] = eanBuffer[i - 2];
                 }
