@@ -506,6 +506,7 @@ namespace CALVABEX.Microprocessor
                 // 0x0040 becomes word 0x0020.
                 if (setStartAddress((ushort)(address / 2)) != 0x06)
                 {
+                    message = new Message(Type.Error, "Timeout error! Please check cable, connection and machine mode then try again.");
                     return false;
                 }
 
@@ -529,11 +530,13 @@ namespace CALVABEX.Microprocessor
                 // streamed.
                 if (setStartAddress((ushort)(address / 2)) != 0x06)
                 {
+                    message = new Message(Type.Error, "Timeout error! Please check cable, connection and machine mode then try again.");
                     return false;
                 }
 
                 if (doPageWrite() != 0x06)
                 {
+                    message = new Message(Type.Error, "Timeout error! Please check cable, connection and machine mode then try again.");
                     return false;
                 }
 
@@ -649,6 +652,7 @@ namespace CALVABEX.Microprocessor
                         }
                         else
                         {
+                            message = new Message(Type.Error, "Timeout error! Please check cable, connection and machine mode then try again.");
                             state = 11;
                         }
                         break;
@@ -672,10 +676,9 @@ namespace CALVABEX.Microprocessor
                         break;
 
                     case 2:
-                        // Erase failures give no new message here, so the error shown is the one
-                        // left by doChipErase, or the older one if the erase itself was answered.
                         if (doChipErase() != 0x06)
                         {
+                            message = new Message(Type.Error, "Timeout error! Please check cable, connection and machine mode then try again.");
                             state = 11;
                             break;
                         }
