@@ -68,11 +68,13 @@ namespace CALVABEX.Tests
             string one = null;
             string[] several = null;
             AutoResetEvent raised = new AutoResetEvent(false);
-            notifyer.CALVABEXDeviceConnected += port => { one = port.DeviceName; raised.Set(); };
-            notifyer.SeveralCALVABEXDevicesConnected += ports => { several = ports.Select(port => port.DeviceName).ToArray(); raised.Set(); };
-
             RegistryKey serialComm = Registry.LocalMachine.CreateSubKey(@"HARDWARE\DEVICEMAP\SERIALCOMM");
             serialComm.SetValue(@"\Device\VCP0", "/dev/ttyUSB0");
+            // A check before any handler is attached raises nothing.
+            notifyer.forceCheck();
+
+            notifyer.CALVABEXDeviceConnected += port => { one = port.DeviceName; raised.Set(); };
+            notifyer.SeveralCALVABEXDevicesConnected += ports => { several = ports.Select(port => port.DeviceName).ToArray(); raised.Set(); };
             notifyer.forceCheck();
             Assert.Equal("Aurora", one);
             Assert.Null(several);

@@ -72,7 +72,9 @@ namespace CALVABEX.UsbHandlerLibrary
             {
                 string[] valueNameArray = registryKey.GetValueNames();
                 //USB 4 nr devices seems to be like \Device\VCP6
-                return valueNameArray.Where(item => item.StartsWith(@"\Device\VCP")).Select(item => CommunicationPort.getSerialComPort((string)registryKey.GetValue(item), "Aurora")).ToArray();
+                CommunicationPort[] ports = valueNameArray.Where(item => item.StartsWith(@"\Device\VCP")).Select(item => CommunicationPort.getSerialComPort((string)registryKey.GetValue(item), "Aurora")).ToArray();
+                registryKey.Close();
+                return ports;
             }
             return new CommunicationPort[]{};
         }
@@ -85,7 +87,9 @@ namespace CALVABEX.UsbHandlerLibrary
             {
                 string[] valueNameArray = registryKey.GetValueNames();
                 // Every USBSER port is reported as a 5SeriesBSR machine.
-                return valueNameArray.Where(item => item.StartsWith(@"\Device\USBSER")).Select(item => CommunicationPort.getSerialComPort((string)registryKey.GetValue(item), "5SeriesBSR")).ToArray();
+                CommunicationPort[] ports = valueNameArray.Where(item => item.StartsWith(@"\Device\USBSER")).Select(item => CommunicationPort.getSerialComPort((string)registryKey.GetValue(item), "5SeriesBSR")).ToArray();
+                registryKey.Close();
+                return ports;
             }
             return new CommunicationPort[]{};
         }
@@ -102,17 +106,16 @@ namespace CALVABEX.UsbHandlerLibrary
         {
             CommunicationPort[] ports = ConnectedDevices;
 
-            // Events are raised without a null check, so a handler must be attached before any
-            // check runs; with no port found no event is raised.
+            // With no port found, or no handler attached, no event is raised.
             if (ports.Length > 1)
             {
                 //send event with several devices
-                SeveralCALVABEXDevicesConnected(ports);
+                SeveralCALVABEXDevicesConnected?.Invoke(ports);
             }
             else if (ports.Length == 1)
             {
                 //send event with single device
-                CALVABEXDeviceConnected(ports[0]);
+                CALVABEXDeviceConnected?.Invoke(ports[0]);
             }
         }
 
