@@ -34,13 +34,13 @@ namespace CALVABEX.DriverInstallation
                 // directory must ship beside it.
                 string _driverpath = System.IO.Path.Combine(_selfPath, "drivers\\5Series_Boot_Mode\\");
                 _driverpath = System.IO.Path.Combine(_driverpath, "CALVABEX_5_Series.inf");
-                // The flags argument 1 is passed unexplained; reboot is received but never acted
-                // on, so a required restart is not reported to the user.
+                // The flags argument 1 is passed unexplained; a required restart is told with the
+                // success.
                 bool updated = CALVABEX.Driver.Utils.UpdateDriverForPlugAndPlayDevices(new IntPtr(0), _hardwareId, _driverpath, 1, out reboot);
 
                 if (updated)
                 {
-                    MessageBox.Show("5 Series driver installation was successful", "5 Series driver", MessageBoxButtons.OK, MessageBoxIcon.Information, MessageBoxDefaultButton.Button1);
+                    MessageBox.Show("5 Series driver installation was successful" + (reboot ? "\nPlease restart the computer to finish it." : ""), "5 Series driver", MessageBoxButtons.OK, MessageBoxIcon.Information, MessageBoxDefaultButton.Button1);
                 }
                 else
                 {
