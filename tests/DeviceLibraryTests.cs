@@ -11,7 +11,7 @@ using Xunit;
 namespace CALVABEX.Tests
 {
     /// <summary>
-    /// J9 to J14: EMB and BSRFoot on a serial port, against the emb and bsr stand-ins.
+    /// EMB and BSRFoot on a serial port, against the emb and bsr stand-ins.
     /// </summary>
     public class DeviceLibraryTests
     {

@@ -10,7 +10,7 @@ using Xunit;
 namespace CALVABEX.Tests
 {
     /// <summary>
-    /// J1, J15 and J16: the shipped device table and driver, and device detection.
+    /// The shipped device table and driver, and device detection.
     /// </summary>
     public class DeviceTableTests
     {

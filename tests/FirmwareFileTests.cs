@@ -10,7 +10,7 @@ using Xunit;
 namespace CALVABEX.Tests
 {
     /// <summary>
-    /// J2, J7, J8: firmware files into ROM images.
+    /// Firmware files into ROM images.
     /// </summary>
     public class FirmwareFileTests : IDisposable
     {

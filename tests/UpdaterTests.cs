@@ -10,7 +10,7 @@ using Xunit;
 namespace CALVABEX.Tests
 {
     /// <summary>
-    /// J3 to J6: CommandFactory and CommandExecutor against the device stand-ins.
+    /// CommandFactory and CommandExecutor against the device stand-ins.
     /// </summary>
     public class UpdaterTests
     {
