@@ -22,21 +22,21 @@ namespace CALVABEX.DriverInstallation
 
 
             //Get Self path to locate the USB driver
-            string _selfPath = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
+            string _selfPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
             string _hardwareId = UsbInfoHandler.getInstance().getDeviceIdentifyString("5Series");
 
             // An empty hardware id means no matching device was found, and the program then exits
             // silently with no message.
             if (!_hardwareId.Equals(""))
             {
-                System.Boolean reboot;
+                bool reboot;
                 // The driver folder is resolved relative to the executable, so the drivers
                 // directory must ship beside it.
-                string _driverpath = System.IO.Path.Combine(_selfPath, "drivers\\5Series_Boot_Mode\\");
-                _driverpath = System.IO.Path.Combine(_driverpath, "CALVABEX_5_Series.inf");
+                string _driverpath = Path.Combine(_selfPath, "drivers\\5Series_Boot_Mode\\");
+                _driverpath = Path.Combine(_driverpath, "CALVABEX_5_Series.inf");
                 // The flags argument 1 is passed unexplained; a required restart is told with the
                 // success.
-                bool updated = CALVABEX.Driver.Utils.UpdateDriverForPlugAndPlayDevices(new IntPtr(0), _hardwareId, _driverpath, 1, out reboot);
+                bool updated = Utils.UpdateDriverForPlugAndPlayDevices(IntPtr.Zero, _hardwareId, _driverpath, 1, out reboot);
 
                 if (updated)
                 {
