@@ -9,7 +9,7 @@ namespace CALVABEX.UpdaterLib
 {
     public abstract class CommunicationCommand : Command
     {
-        const int delay = 5; // delay in ms after each communication read in order to let the mcu handle its requests.
+        protected const int delay = 5; // delay in ms after each communication read in order to let the mcu handle its requests.
         protected CommunicationPort communicationPort;
         protected byte[] sendData;
         public CommunicationCommand(CommunicationPort communicationPort, String description) : base(description)

@@ -19,7 +19,7 @@ namespace CALVABEX.UpdaterLib.Commands
         public override byte[] execute()
         {
             base.execute();
-            Thread.Sleep(5);
+            Thread.Sleep(delay);
             byte[] returnData = new byte[this.responseLength];
             for (int i = 0; i < this.responseLength; i++)
             {

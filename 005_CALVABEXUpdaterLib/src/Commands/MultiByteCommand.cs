@@ -24,7 +24,7 @@ namespace CALVABEX.UpdaterLib.Commands
             {
                 throw new CommandUnexpectedResponseException(this.sendData[0], this.sendData, response, Description);
             }
-            Thread.Sleep(5); // add small delay in order to let the mcu handle its requests.
+            Thread.Sleep(delay); // add small delay in order to let the mcu handle its requests.
             if (response == 0x15 || response == 0x06)
             {
                 this.receiveOneByte(); // for binboot, read checksum
