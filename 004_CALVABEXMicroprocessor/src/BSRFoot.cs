@@ -21,13 +21,13 @@ namespace CALVABEX.Microprocessor
         /// Sent to open the link before the revision queries in connect.
         /// </summary>
         private static readonly byte[] Cmd_ConnectionString = {
-            (byte)0x29, (byte)0x30, (byte)0x31,
-            (byte)0x32, (byte)0x33, (byte)0x34,
-            (byte)0x35};
+            0x29, 0x30, 0x31,
+            0x32, 0x33, 0x34,
+            0x35};
 
         private static readonly byte[] Cmd_GetNMVersion = {
-            (byte)0x29, (byte)0x33, (byte)0x2A,
-            (byte)0x30, (byte)0x30, (byte)0x30};
+            0x29, 0x33, 0x2A,
+            0x30, 0x30, 0x30};
 
         /// <summary>
         /// Bytes per flash page written in one programFlash iteration; also the step of the address

@@ -62,7 +62,7 @@ namespace CALVABEX.UpdaterLib
         void extract(Command []commands)
         {
             this.writeMessage("Start update process", commands.Length.ToString() + " commands");
-            double progressbarSteps = 100.0 /(double)commands.Length;
+            double progressbarSteps = 100.0 / commands.Length;
             for (int i = 0; i < commands.Length; i++)
             {
                 setProgressBar((int)(i * progressbarSteps));

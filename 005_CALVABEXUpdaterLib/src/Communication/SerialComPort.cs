@@ -22,8 +22,7 @@ namespace CALVABEX.UpdaterLib.Communication
         public override byte readOneByte()
         {
             byte[] readBuffer = new byte[1];
-            int len = 0;
-            len = this.serialPort.Read(readBuffer, 0, 1);
+            int len = this.serialPort.Read(readBuffer, 0, 1);
             if (len == 1)
             {
                 return readBuffer[0];

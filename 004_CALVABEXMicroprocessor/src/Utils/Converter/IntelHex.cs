@@ -151,7 +151,7 @@ namespace CALVABEX.Microprocessor.Utils.Converter
             {
                 // Every exception is rewrapped, including IntelHexException, and only its message
                 // is kept.
-                throw new IntelHexException(e.Message + "");
+                throw new IntelHexException(e.Message);
             }
         }
   

@@ -65,7 +65,6 @@ namespace CALVABEX.Microprocessor.Utils.Converter
                         int length;
                         int address;
                         int checksum;
-                        int dataStartAddress;
 
                         //Read type as string
                         type = line.Substring(0, 2);
@@ -99,7 +98,6 @@ namespace CALVABEX.Microprocessor.Utils.Converter
                                 break;
                             case "S1":      //Read data (address is 2 Bytes)
                                 address = Convert.ToInt32(line.Substring(4, 4), 16);
-                                dataStartAddress = address;
 
                                 // Byte count minus 2 address bytes minus 1 checksum byte gives the
                                 // data bytes, e.g. count 0x13 (19) gives 16 bytes starting at
@@ -107,31 +105,29 @@ namespace CALVABEX.Microprocessor.Utils.Converter
                                 for (int i = 0; i < (length - 2 - 1); i++)
                                 {
                                     //Read all data and save it to array
-                                    data[(dataStartAddress - this.offset) + i] = (byte)Convert.ToInt32(line.Substring(8 + i * 2, 2), 16);
+                                    data[(address - this.offset) + i] = (byte)Convert.ToInt32(line.Substring(8 + i * 2, 2), 16);
                                 }
                                 break;
                             case "S2":      //Read data (address is 3 Bytes)
                                 address = Convert.ToInt32(line.Substring(4, 6), 16);
-                                dataStartAddress = address;
 
                                 // Three address bytes, so data starts at character 10, e.g. count
                                 // 0x14 (20) gives 16 data bytes.
                                 for (int i = 0; i < (length - 3 - 1); i++)
                                 {
                                     //Read all data and save it to array
-                                    data[(dataStartAddress - this.offset) + i] = (byte)Convert.ToInt32(line.Substring(10 + i * 2, 2), 16);
+                                    data[(address - this.offset) + i] = (byte)Convert.ToInt32(line.Substring(10 + i * 2, 2), 16);
                                 }
                                 break;
                             case "S3":      //Read data (address is 4 Bytes)
                                 address = Convert.ToInt32(line.Substring(4, 8), 16);
-                                dataStartAddress = address;
 
                                 // Four address bytes, so data starts at character 12; S3 addresses
                                 // of 0x80000000 and above overflow Convert.ToInt32 and throw.
                                 for (int i = 0; i < (length - 4 - 1); i++)
                                 {
                                     //Read all data and save it to array
-                                    data[(dataStartAddress - this.offset) + i] = (byte)Convert.ToInt32(line.Substring(12 + i * 2, 2), 16);
+                                    data[(address - this.offset) + i] = (byte)Convert.ToInt32(line.Substring(12 + i * 2, 2), 16);
                                 }
                                 break;
                             //Ignore counter line
