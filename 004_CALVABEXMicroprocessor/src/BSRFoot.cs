@@ -72,7 +72,7 @@ namespace CALVABEX.Microprocessor
         /// <summary>
         /// Returns the mode byte reported by the device, or 0x00 when the exchange fails.
         /// </summary>
-        private byte getGetMode()
+        private byte getMode()
         {
             Serialpacket p;
             try
@@ -585,7 +585,7 @@ namespace CALVABEX.Microprocessor
         /// </summary>
         public bool connect()
         {
-            byte mode = getGetMode();
+            byte mode = getMode();
             if (mode == 0x61 /*a*/)
             {
                 setProgMode();
@@ -646,7 +646,7 @@ namespace CALVABEX.Microprocessor
                     case 0:
                         // Flashing starts only when the device is already in programming mode, as
                         // connect leaves it.
-                        if (getGetMode() == 0x70 /*p*/)
+                        if (getMode() == 0x70 /*p*/)
                         {
                             state++;
                         }
