@@ -86,7 +86,7 @@ namespace CALVABEX.Microprocessor
             }
             catch (TimeoutException)
             {
-                message = new Message(Type.Error, "Timeout error! Please check cable, connection and machine mode then try again.");
+                message = new Message(Type.Error, Notice.ERROR_BSR_TIMEOUT);
             }
             catch (SerialpacketException e)
             {
@@ -112,7 +112,7 @@ namespace CALVABEX.Microprocessor
             }
             catch (TimeoutException)
             {
-                message = new Message(Type.Error, "Timeout error! Please check cable, connection and machine mode then try again.");
+                message = new Message(Type.Error, Notice.ERROR_BSR_TIMEOUT);
             }
             catch (SerialpacketException e)
             {
@@ -139,7 +139,7 @@ namespace CALVABEX.Microprocessor
             }
             catch (TimeoutException)
             {
-                message = new Message(Type.Error, "Timeout error! Please check cable, connection and machine mode then try again.");
+                message = new Message(Type.Error, Notice.ERROR_BSR_TIMEOUT);
             }
             catch (SerialpacketException e)
             {
@@ -162,7 +162,7 @@ namespace CALVABEX.Microprocessor
             }
             catch (TimeoutException)
             {
-                message = new Message(Type.Error, "Timeout error! Please check cable, connection and machine mode then try again.");
+                message = new Message(Type.Error, Notice.ERROR_BSR_TIMEOUT);
             }
             catch (SerialpacketException e)
             {
@@ -185,7 +185,7 @@ namespace CALVABEX.Microprocessor
             }
             catch (TimeoutException)
             {
-                message = new Message(Type.Error, "Timeout error! Please check cable, connection and machine mode then try again.");
+                message = new Message(Type.Error, Notice.ERROR_BSR_TIMEOUT);
             }
             catch (SerialpacketException e)
             {
@@ -208,7 +208,7 @@ namespace CALVABEX.Microprocessor
             }
             catch (TimeoutException)
             {
-                message = new Message(Type.Error, "Timeout error! Please check cable, connection and machine mode then try again.");
+                message = new Message(Type.Error, Notice.ERROR_BSR_TIMEOUT);
             }
             catch (SerialpacketException e)
             {
@@ -234,7 +234,7 @@ namespace CALVABEX.Microprocessor
             }
             catch (TimeoutException)
             {
-                message = new Message(Type.Error, "Timeout error! Please check cable, connection and machine mode then try again.");
+                message = new Message(Type.Error, Notice.ERROR_BSR_TIMEOUT);
             }
             catch (SerialpacketException e)
             {
@@ -261,7 +261,7 @@ namespace CALVABEX.Microprocessor
             }
             catch (TimeoutException)
             {
-                message = new Message(Type.Error, "Timeout error! Please check cable, connection and machine mode then try again.");
+                message = new Message(Type.Error, Notice.ERROR_BSR_TIMEOUT);
             }
             catch (SerialpacketException e)
             {
@@ -284,7 +284,7 @@ namespace CALVABEX.Microprocessor
             }
             catch (TimeoutException)
             {
-                message = new Message(Type.Error, "Timeout error! Please check cable, connection and machine mode then try again.");
+                message = new Message(Type.Error, Notice.ERROR_BSR_TIMEOUT);
             }
             catch (SerialpacketException e)
             {
@@ -310,7 +310,7 @@ namespace CALVABEX.Microprocessor
             }
             catch (TimeoutException)
             {
-                message = new Message(Type.Error, "Timeout error! Please check cable, connection and machine mode then try again.");
+                message = new Message(Type.Error, Notice.ERROR_BSR_TIMEOUT);
             }
             catch (SerialpacketException e)
             {
@@ -338,7 +338,7 @@ namespace CALVABEX.Microprocessor
             }
             catch (TimeoutException)
             {
-                message = new Message(Type.Error, "Timeout error! Please check cable, connection and machine mode then try again.");
+                message = new Message(Type.Error, Notice.ERROR_BSR_TIMEOUT);
             }
             catch (SerialpacketException e)
             {
@@ -367,7 +367,7 @@ namespace CALVABEX.Microprocessor
             }
             catch (TimeoutException)
             {
-                message = new Message(Type.Error, "Timeout error! Please check cable, connection and machine mode then try again.");
+                message = new Message(Type.Error, Notice.ERROR_BSR_TIMEOUT);
             }
             catch (SerialpacketException e)
             {
@@ -395,7 +395,7 @@ namespace CALVABEX.Microprocessor
             }
             catch (TimeoutException)
             {
-                message = new Message(Type.Error, "Timeout error! Please check cable, connection and machine mode then try again.");
+                message = new Message(Type.Error, Notice.ERROR_BSR_TIMEOUT);
             }
             catch (SerialpacketException e)
             {
@@ -422,7 +422,7 @@ namespace CALVABEX.Microprocessor
             }
             catch (TimeoutException)
             {
-                message = new Message(Type.Error, "Timeout error! Please check cable, connection and machine mode then try again.");
+                message = new Message(Type.Error, Notice.ERROR_BSR_TIMEOUT);
             }
             catch (SerialpacketException e)
             {
@@ -445,7 +445,7 @@ namespace CALVABEX.Microprocessor
             }
             catch (TimeoutException)
             {
-                message = new Message(Type.Error, "Timeout error! Please check cable, connection and machine mode then try again.");
+                message = new Message(Type.Error, Notice.ERROR_BSR_TIMEOUT);
             }
             catch (SerialpacketException e)
             {
@@ -477,7 +477,7 @@ namespace CALVABEX.Microprocessor
             }
             catch (TimeoutException)
             {
-                message = new Message(Type.Error, "Timeout error! Please check cable, connection and machine mode then try again.");
+                message = new Message(Type.Error, Notice.ERROR_BSR_TIMEOUT);
             }
             catch (SerialpacketException e)
             {
@@ -506,7 +506,7 @@ namespace CALVABEX.Microprocessor
                 // 0x0040 becomes word 0x0020.
                 if (setStartAddress((ushort)(address / 2)) != 0x06)
                 {
-                    message = new Message(Type.Error, "Timeout error! Please check cable, connection and machine mode then try again.");
+                    message = new Message(Type.Error, Notice.ERROR_BSR_TIMEOUT);
                     return false;
                 }
 
@@ -530,13 +530,13 @@ namespace CALVABEX.Microprocessor
                 // streamed.
                 if (setStartAddress((ushort)(address / 2)) != 0x06)
                 {
-                    message = new Message(Type.Error, "Timeout error! Please check cable, connection and machine mode then try again.");
+                    message = new Message(Type.Error, Notice.ERROR_BSR_TIMEOUT);
                     return false;
                 }
 
                 if (doPageWrite() != 0x06)
                 {
-                    message = new Message(Type.Error, "Timeout error! Please check cable, connection and machine mode then try again.");
+                    message = new Message(Type.Error, Notice.ERROR_BSR_TIMEOUT);
                     return false;
                 }
 
@@ -560,19 +560,19 @@ namespace CALVABEX.Microprocessor
         {
             if (setAppMode() != 0x06)
             {
-                message = new Message(Type.Error, "Timeout error! Please check cable, connection and machine mode then try again.");
+                message = new Message(Type.Error, Notice.ERROR_BSR_TIMEOUT);
                 return false;
             }
 
             if (setProgMode() != 0x06)
             {
-                message = new Message(Type.Error, "Timeout error! Please check cable, connection and machine mode then try again.");
+                message = new Message(Type.Error, Notice.ERROR_BSR_TIMEOUT);
                 return false;
             }
 
             if (setLedOn() != 0x06)
             {
-                message = new Message(Type.Error, "Timeout error! Please check cable, connection and machine mode then try again.");
+                message = new Message(Type.Error, Notice.ERROR_BSR_TIMEOUT);
                 return false;
             }
 
@@ -616,13 +616,13 @@ namespace CALVABEX.Microprocessor
                     return true;
                 }
 
-                message = new Message(Type.Error, "Timeout error! Please check cable, connection and machine mode then try again.");
+                message = new Message(Type.Error, Notice.ERROR_BSR_TIMEOUT);
                 errorHandler(message);
                 return false;
             }
             else
             {
-                message = new Message(Type.Error, "Please restart the sewing machine, because the sewing machine is probably in the transparent mode!");
+                message = new Message(Type.Error, Notice.ERROR_BSR_ISINTRANSPARENTMODE);
                 errorHandler(message);
                 return false;
             }
@@ -652,7 +652,7 @@ namespace CALVABEX.Microprocessor
                         }
                         else
                         {
-                            message = new Message(Type.Error, "Timeout error! Please check cable, connection and machine mode then try again.");
+                            message = new Message(Type.Error, Notice.ERROR_BSR_TIMEOUT);
                             state = 11;
                         }
                         break;
@@ -666,7 +666,7 @@ namespace CALVABEX.Microprocessor
                         bsrdata.pageSize = getPageSize();
                         if ((bsrdata.applicationRevision == null) || (bsrdata.bootloaderRevision == null) || (bsrdata.hardwareRevision == null))
                         {
-                            message = new Message(Type.Error, "Timeout error! Please check cable, connection and machine mode then try again.");
+                            message = new Message(Type.Error, Notice.ERROR_BSR_TIMEOUT);
                             state = 11;
                             break;
                         }
@@ -678,7 +678,7 @@ namespace CALVABEX.Microprocessor
                     case 2:
                         if (doChipErase() != 0x06)
                         {
-                            message = new Message(Type.Error, "Timeout error! Please check cable, connection and machine mode then try again.");
+                            message = new Message(Type.Error, Notice.ERROR_BSR_TIMEOUT);
                             state = 11;
                             break;
                         }
@@ -696,7 +696,7 @@ namespace CALVABEX.Microprocessor
                         bsrdata.pageSize = getPageSize();
                         if ((bsrdata.applicationRevision == null) || (bsrdata.bootloaderRevision == null) || (bsrdata.hardwareRevision == null))
                         {
-                            message = new Message(Type.Error, "Timeout error! Please check cable, connection and machine mode then try again.");
+                            message = new Message(Type.Error, Notice.ERROR_BSR_TIMEOUT);
                             state = 11;
                             break;
                         }
@@ -725,7 +725,7 @@ namespace CALVABEX.Microprocessor
                         break;
 
                     case 10:
-                        message = new Message(Type.Info, "BSR foot successfully updated!");
+                        message = new Message(Type.Info, Notice.MESSAGE_BSR_SUCCESSFULUPDATE);
                         finishHandler(message);
                         stopProgramming();
                         break;

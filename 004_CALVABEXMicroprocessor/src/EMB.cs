@@ -232,12 +232,12 @@ namespace CALVABEX.Microprocessor
                 }
                 else
                 {
-                    message = new Message(Type.error, "Could not connect! Please check the connection and try again. ");
+                    message = new Message(Type.error, Notice.ERROR_EMB_ENTRYCOMMAND);
                 }
             }
             catch (TimeoutException)
             {
-                message = new Message(Type.error, "Timeout error! Please check cable, connection and machine mode then try again.");
+                message = new Message(Type.error, Notice.ERROR_EMB_TIMEOUT);
             }
             catch (SerialpacketException e)
             {
@@ -267,12 +267,12 @@ namespace CALVABEX.Microprocessor
                 }
                 else
                 {
-                    message = new Message(Type.error, "Firmwareversion not supported. ");
+                    message = new Message(Type.error, Notice.ERROR_EMB_FIRMWARENOTSUPPORTED);
                 }
             }
             catch (TimeoutException)
             {
-                message = new Message(Type.error, "Timeout error! Please check cable, connection and machine mode then try again.");
+                message = new Message(Type.error, Notice.ERROR_EMB_TIMEOUT);
             }
             catch (SerialpacketException e)
             {
@@ -292,7 +292,7 @@ namespace CALVABEX.Microprocessor
                 packet.Send();
                 packet.Receive();
                 if (packet.recBuffer[0] != 0x4A) {
-                    message = new Message(Type.error, "Timeout error! Please check cable, connection and machine mode then try again.");
+                    message = new Message(Type.error, Notice.ERROR_EMB_TIMEOUT);
                     return false;
                 }
                 packet = new Serialpacket(serialPort);
@@ -302,7 +302,7 @@ namespace CALVABEX.Microprocessor
                 packet.Receive();
                 if (packet.recBuffer[0] != 0x30)
                 {
-                    message = new Message(Type.error, "Timeout error! Please check cable, connection and machine mode then try again.");
+                    message = new Message(Type.error, Notice.ERROR_EMB_TIMEOUT);
                     return false;
                 }
                 packet = new Serialpacket(serialPort);
@@ -312,7 +312,7 @@ namespace CALVABEX.Microprocessor
                 packet.Receive();
                 if (packet.recBuffer[0] != 0x32)
                 {
-                    message = new Message(Type.error, "Timeout error! Please check cable, connection and machine mode then try again.");
+                    message = new Message(Type.error, Notice.ERROR_EMB_TIMEOUT);
                     return false;
                 }
                 // The port switches to 115200 only after the device has echoed all three bytes of
@@ -341,12 +341,12 @@ namespace CALVABEX.Microprocessor
                 }
                 else
                 {
-                    message = new Message(Type.error, "Timeout error! Please check cable, connection and machine mode then try again.");
+                    message = new Message(Type.error, Notice.ERROR_EMB_TIMEOUT);
                 }
             }
             catch (TimeoutException)
             {
-                message = new Message(Type.error, "Timeout error! Please check cable, connection and machine mode then try again.");
+                message = new Message(Type.error, Notice.ERROR_EMB_TIMEOUT);
             }
             catch (SerialpacketException e)
             {
@@ -371,12 +371,12 @@ namespace CALVABEX.Microprocessor
                 }
                 else
                 {
-                    message = new Message(Type.error, "Could not set new baudrate. ");
+                    message = new Message(Type.error, Notice.ERROR_EMB_SETNEWBAUDRATE);
                 }
             }
             catch (TimeoutException)
             {
-                message = new Message(Type.error, "Timeout error! Please check cable, connection and machine mode then try again.");
+                message = new Message(Type.error, Notice.ERROR_EMB_TIMEOUT);
             }
             catch (SerialpacketException e)
             {
@@ -397,7 +397,7 @@ namespace CALVABEX.Microprocessor
                 packet.Receive();
                 if (packet.recBuffer[0] != TOPARKPOSITION)
                 {
-                    message = new Message(Type.error, "Timeout error! Please check cable, connection and machine mode then try again.");
+                    message = new Message(Type.error, Notice.ERROR_EMB_TIMEOUT);
                     return false;
                 }
                 packet = new Serialpacket(serialPort);
@@ -407,7 +407,7 @@ namespace CALVABEX.Microprocessor
                 packet.Receive();
                 if (packet.recBuffer[0] != 0x42)
                 {
-                    message = new Message(Type.error, "Timeout error! Please check cable, connection and machine mode then try again.");
+                    message = new Message(Type.error, Notice.ERROR_EMB_TIMEOUT);
                     return false;
                 }
                 packet = new Serialpacket(serialPort);
@@ -417,7 +417,7 @@ namespace CALVABEX.Microprocessor
                 packet.Receive();
                 if (packet.recBuffer[0] != 0x32)
                 {
-                    message = new Message(Type.error, "Timeout error! Please check cable, connection and machine mode then try again.");
+                    message = new Message(Type.error, Notice.ERROR_EMB_TIMEOUT);
                     return false;
                 }
                 packet = new Serialpacket(serialPort);
@@ -431,12 +431,12 @@ namespace CALVABEX.Microprocessor
                 }
                 else
                 {
-                    message = new Message(Type.error, "Timeout error! Please check cable, connection and machine mode then try again.");
+                    message = new Message(Type.error, Notice.ERROR_EMB_TIMEOUT);
                 }
             }
             catch (TimeoutException)
             {
-                message = new Message(Type.error, "Timeout error! Please check cable, connection and machine mode then try again.");
+                message = new Message(Type.error, Notice.ERROR_EMB_TIMEOUT);
             }
             catch (SerialpacketException e)
             {
@@ -461,13 +461,13 @@ namespace CALVABEX.Microprocessor
                 }
                 else
                 {
-                    message = new Message(Type.error, "Address not writeable. ");
+                    message = new Message(Type.error, Notice.ERROR_EMB_ADDRESSNOTWRITEABLE);
                     return false;
                 }
             }
             catch (TimeoutException)
             {
-                message = new Message(Type.error, "Timeout error! Please check cable, connection and machine mode then try again.");
+                message = new Message(Type.error, Notice.ERROR_EMB_TIMEOUT);
             }
             catch (SerialpacketException e)
             {
@@ -490,7 +490,7 @@ namespace CALVABEX.Microprocessor
                 packet.Receive();
                 if (packet.recBuffer[0] != YAchseDauerlauf)
                 {
-                    message = new Message(Type.error, "Timeout error! Please check cable, connection and machine mode then try again.");
+                    message = new Message(Type.error, Notice.ERROR_EMB_TIMEOUT);
                     return false;
                 }
                 packet = new Serialpacket(serialPort);
@@ -502,7 +502,7 @@ namespace CALVABEX.Microprocessor
             }
             catch (TimeoutException)
             {
-                message = new Message(Type.error, "Timeout error! Please check cable, connection and machine mode then try again.");
+                message = new Message(Type.error, Notice.ERROR_EMB_TIMEOUT);
             }
             catch (SerialpacketException e)
             {
@@ -564,7 +564,7 @@ namespace CALVABEX.Microprocessor
                 packet.Receive();
                 if (packet.recBuffer[0] != NOT_OK)
                 {
-                    message = new Message(Type.error, "Could not send eofcommand. ");
+                    message = new Message(Type.error, Notice.ERROR_EMB_SENDEOFCOMMAND);
                     return false;
                 }
                 packet = new Serialpacket(serialPort);
@@ -578,12 +578,12 @@ namespace CALVABEX.Microprocessor
                 }
                 else
                 {
-                    message = new Message(Type.error, "Could not send eofcommand. ");
+                    message = new Message(Type.error, Notice.ERROR_EMB_SENDEOFCOMMAND);
                 }
             }
             catch (TimeoutException)
             {
-                message = new Message(Type.error, "Timeout error! Please check cable, connection and machine mode then try again.");
+                message = new Message(Type.error, Notice.ERROR_EMB_TIMEOUT);
             }
             catch (SerialpacketException e)
             {
@@ -637,7 +637,7 @@ namespace CALVABEX.Microprocessor
                 recBuffer = sendOM01Command(SewingMachine, ocnNMTransmitOn, Computer, 0, 0);
                 if (recBuffer[5] != checksum(recBuffer))
                 {
-                    message = new Message(Type.error, "Checksum error! Please check cable, connection and machine mode then try again.");
+                    message = new Message(Type.error, Notice.ERROR_EMB_BADCHECKSUM);
                     return message;
                 }
                 else
@@ -648,14 +648,14 @@ namespace CALVABEX.Microprocessor
                     }
                     else
                     {
-                        message = new Message(Type.error, "Bad answer! Please check cable, connection and machine mode then try again.");
+                        message = new Message(Type.error, Notice.ERROR_EMB_BADANSWER);
                         return message;
                     }
                 }
             }
             catch (TimeoutException)
             {
-                message = new Message(Type.error, "Timeout error! Please check cable, connection and machine mode then try again.");
+                message = new Message(Type.error, Notice.ERROR_EMB_TIMEOUT);
             }
             catch (SerialpacketException e)
             {
@@ -674,7 +674,7 @@ namespace CALVABEX.Microprocessor
                 recBuffer = sendOM01Command(SewingMachine, ocnSetNMtoOM1Mode, Computer, 0, 0);
                 if (recBuffer[5] != checksum(recBuffer))
                 {
-                    message = new Message(Type.error, "Checksum error! Please check cable, connection and machine mode then try again.");
+                    message = new Message(Type.error, Notice.ERROR_EMB_BADCHECKSUM);
                     return message;
                 }
                 else
@@ -685,14 +685,14 @@ namespace CALVABEX.Microprocessor
                     }
                     else
                     {
-                        message = new Message(Type.error, "Bad answer! Please check cable, connection and machine mode then try again.");
+                        message = new Message(Type.error, Notice.ERROR_EMB_BADANSWER);
                         return message;
                     }
                 }
             }
             catch (TimeoutException)
             {
-                message = new Message(Type.error, "Timeout error! Please check cable, connection and machine mode then try again.");
+                message = new Message(Type.error, Notice.ERROR_EMB_TIMEOUT);
             }
             catch (SerialpacketException e)
             {
@@ -711,7 +711,7 @@ namespace CALVABEX.Microprocessor
                 recBuffer = sendOM01Command(SewingMachine, ocnGetVersion, Computer, 0, 0);
                 if (recBuffer[5] != checksum(recBuffer))
                 {
-                    message = new Message(Type.error, "Checksum error! Please check cable, connection and machine mode then try again.");
+                    message = new Message(Type.error, Notice.ERROR_EMB_BADCHECKSUM);
                     return message;
                 }
                 else
@@ -723,14 +723,14 @@ namespace CALVABEX.Microprocessor
                     }
                     else
                     {
-                        message = new Message(Type.error, "Bad answer! Please check cable, connection and machine mode then try again.");
+                        message = new Message(Type.error, Notice.ERROR_EMB_BADANSWER);
                         return message;
                     }
                 }
             }
             catch (TimeoutException)
             {
-                message = new Message(Type.error, "Timeout error! Please check cable, connection and machine mode then try again.");
+                message = new Message(Type.error, Notice.ERROR_EMB_TIMEOUT);
             }
             catch (SerialpacketException e)
             {
@@ -749,7 +749,7 @@ namespace CALVABEX.Microprocessor
                 recBuffer = sendOM01Command(SewingMachine, ocnNMTransmitOff, Computer, 0, 0);
                 if (recBuffer[5] != checksum(recBuffer))
                 {
-                    message = new Message(Type.error, "Checksum error! Please check cable, connection and machine mode then try again.");
+                    message = new Message(Type.error, Notice.ERROR_EMB_BADCHECKSUM);
                     return message;
                 }
                 else
@@ -760,14 +760,14 @@ namespace CALVABEX.Microprocessor
                     }
                     else
                     {
-                        message = new Message(Type.error, "Bad answer! Please check cable, connection and machine mode then try again.");
+                        message = new Message(Type.error, Notice.ERROR_EMB_BADANSWER);
                         return message;
                     }
                 }
             }
             catch (TimeoutException)
             {
-                message = new Message(Type.error, "Timeout error! Please check cable, connection and machine mode then try again.");
+                message = new Message(Type.error, Notice.ERROR_EMB_TIMEOUT);
             }
             catch (SerialpacketException e)
             {
@@ -787,7 +787,7 @@ namespace CALVABEX.Microprocessor
                 byte[] recBuffer = sendOM01Command(EmbroideryModule, ocnGetDeviceState, Computer, 0, 0);
                 if (recBuffer[5] != checksum(recBuffer))
                 {
-                    message = new Message(Type.error, "Checksum error! Please check cable, connection and machine mode then try again.");
+                    message = new Message(Type.error, Notice.ERROR_EMB_BADCHECKSUM);
                     return message;
                 }
                 else
@@ -799,14 +799,14 @@ namespace CALVABEX.Microprocessor
                         // firmware state is not reported at all.
                         if ((recBuffer[4] & 0x80) == 0)
                         {
-                            message = new Message(Type.error, "Needle position is down! Please place needle position up. ");
+                            message = new Message(Type.error, Notice.ERROR_EMB_NEEDLEDOWN);
                             return message;
                         }
                         message = new Message(Type.success, "FirmwareIsDown");
                     }
                     else
                     {
-                        message = new Message(Type.error, "Bad answer! Please check cable, connection and machine mode then try again.");
+                        message = new Message(Type.error, Notice.ERROR_EMB_BADANSWER);
                         return message;
                     }
                 }
@@ -839,7 +839,7 @@ namespace CALVABEX.Microprocessor
                 recBuffer = sendOM01Command(EmbroideryModule, ocnClrSRMtoOM1Mode, Computer, 0, 0);
                 if (recBuffer[5] != checksum(recBuffer))
                 {
-                    message = new Message(Type.error, "Checksum error! Please check cable, connection and machine mode then try again.");
+                    message = new Message(Type.error, Notice.ERROR_EMB_BADCHECKSUM);
                     return message;
                 }
                 else
@@ -852,14 +852,14 @@ namespace CALVABEX.Microprocessor
                     }
                     else
                     {
-                        message = new Message(Type.error, "Bad answer! Please check cable, connection and machine mode then try again.");
+                        message = new Message(Type.error, Notice.ERROR_EMB_BADANSWER);
                         return message;
                     }
                 }
             }
             catch (TimeoutException)
             {
-                message = new Message(Type.error, "Timeout error! Please check cable, connection and machine mode then try again.");
+                message = new Message(Type.error, Notice.ERROR_EMB_TIMEOUT);
             }
             catch (SerialpacketException e)
             {
@@ -910,12 +910,12 @@ old Commands
                 }
                 else
                 {
-                    message = new Message(Type.error, "Timeout error! Please check cable, connection and machine mode then try again.");
+                    message = new Message(Type.error, Notice.ERROR_EMB_TIMEOUT);
                 }
             }
             catch (TimeoutException)
             {
-                message = new Message(Type.error, "Timeout error! Please check cable, connection and machine mode then try again.");
+                message = new Message(Type.error, Notice.ERROR_EMB_TIMEOUT);
             }
             catch (SerialpacketException e)
             {
@@ -935,12 +935,12 @@ old Commands
                 }
                 else
                 {
-                    message = new Message(Type.error, "Timeout error! Please check cable, connection and machine mode then try again.");
+                    message = new Message(Type.error, Notice.ERROR_EMB_TIMEOUT);
                 }
             }
             catch (TimeoutException)
             {
-                message = new Message(Type.error, "Timeout error! Please check cable, connection and machine mode then try again.");
+                message = new Message(Type.error, Notice.ERROR_EMB_TIMEOUT);
             }
             catch (SerialpacketException e)
             {
@@ -961,12 +961,12 @@ old Commands
                 }
                 else
                 {
-                    message = new Message(Type.error, "Timeout error! Please check cable, connection and machine mode then try again.");
+                    message = new Message(Type.error, Notice.ERROR_EMB_TIMEOUT);
                 }
             }
             catch (TimeoutException)
             {
-                message = new Message(Type.error, "Timeout error! Please check cable, connection and machine mode then try again.");
+                message = new Message(Type.error, Notice.ERROR_EMB_TIMEOUT);
             }
             catch (SerialpacketException e)
             {
@@ -1007,12 +1007,12 @@ old Commands
                 }
                 else
                 {
-                    message = new Message(Type.error, "Timeout error! Please check cable, connection and machine mode then try again.");
+                    message = new Message(Type.error, Notice.ERROR_EMB_TIMEOUT);
                 }
             }
             catch (TimeoutException)
             {
-                message = new Message(Type.error, "Timeout error! Please check cable, connection and machine mode then try again.");
+                message = new Message(Type.error, Notice.ERROR_EMB_TIMEOUT);
             }
             catch (SerialpacketException e)
             {
@@ -1048,7 +1048,7 @@ old Commands
             }
             catch (TimeoutException)
             {
-                message = new Message(Type.error, "Timeout error! Please check cable, connection and machine mode then try again.");
+                message = new Message(Type.error, Notice.ERROR_EMB_TIMEOUT);
             }
             catch (SerialpacketException e)
             {
@@ -1094,12 +1094,12 @@ old Commands
                 }
                 else
                 {
-                    message = new Message(Type.error, "Timeout error! Please check cable, connection and machine mode then try again.");
+                    message = new Message(Type.error, Notice.ERROR_EMB_TIMEOUT);
                 }
             }
             catch (TimeoutException)
             {
-                message = new Message(Type.error, "Timeout error! Please check cable, connection and machine mode then try again.");
+                message = new Message(Type.error, Notice.ERROR_EMB_TIMEOUT);
             }
             catch (SerialpacketException e)
             {
@@ -1146,12 +1146,12 @@ old Commands
                 }
                 else
                 {
-                    message = new Message(Type.error, "Timeout error! Please check cable, connection and machine mode then try again.");
+                    message = new Message(Type.error, Notice.ERROR_EMB_TIMEOUT);
                 }
             }
             catch (TimeoutException)
             {
-                message = new Message(Type.error, "Timeout error! Please check cable, connection and machine mode then try again.");
+                message = new Message(Type.error, Notice.ERROR_EMB_TIMEOUT);
             }
             catch (SerialpacketException e)
             {
@@ -1305,7 +1305,7 @@ old Commands
             }
             catch (TimeoutException)
             {
-                message = new Message(Type.error, "Timeout error! Please check cable, connection and machine mode then try again.");
+                message = new Message(Type.error, Notice.ERROR_EMB_TIMEOUT);
             }
             catch (SerialpacketException e)
             {
@@ -1343,12 +1343,12 @@ old Commands
                 }
                 else
                 {
-                    message = new Message(Type.error, "Timeout error! Please check cable, connection and machine mode then try again.");
+                    message = new Message(Type.error, Notice.ERROR_EMB_TIMEOUT);
                 }
             }
             catch (TimeoutException)
             {
-                message = new Message(Type.error, "Timeout error! Please check cable, connection and machine mode then try again.");
+                message = new Message(Type.error, Notice.ERROR_EMB_TIMEOUT);
             }
             catch (SerialpacketException e)
             {
@@ -1403,17 +1403,17 @@ old Commands
                     }
                     else
                     {
-                        message = new Message(Type.error, "Timeout error! Please check cable, connection and machine mode then try again.");
+                        message = new Message(Type.error, Notice.ERROR_EMB_TIMEOUT);
                     }
                 }
                 else
                 {
-                    message = new Message(Type.error, "Timeout error! Please check cable, connection and machine mode then try again.");
+                    message = new Message(Type.error, Notice.ERROR_EMB_TIMEOUT);
                 }
             }
             catch (TimeoutException)
             {
-                message = new Message(Type.error, "Timeout error! Please check cable, connection and machine mode then try again.");
+                message = new Message(Type.error, Notice.ERROR_EMB_TIMEOUT);
             }
             catch (SerialpacketException e)
             {
@@ -1521,7 +1521,7 @@ old Commands
             }
             catch (TimeoutException)
             {
-                message = new Message(Type.error, "Timeout error! Please check cable, connection and machine mode then try again.");
+                message = new Message(Type.error, Notice.ERROR_EMB_TIMEOUT);
             }
             catch (SerialpacketException e)
             {
